@@ -1,0 +1,20 @@
+// Stand-in for BepInEx's logging: a ManualLogSource that prints "[Level  :Source] message" lines.
+using System;
+
+namespace BepInEx.Logging
+{
+    public enum LogLevel { Error, Warning, Info, Debug }
+
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public string SourceName { get; }
+
+        public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}
