@@ -160,6 +160,21 @@ namespace REPOForge
 
         internal static bool IsNotMaster() => !IsMaster();
 
+        /// <summary>Sets one custom property of the local Photon player; optional parameters keep
+        /// their defaults.</summary>
+        internal static void PhotonSetLocalProperty(string key, object value)
+        {
+            object local = PhotonLocalPlayer();
+            MethodInfo set = local?.GetType().GetMethod("SetCustomProperties", Flags);
+            if (set == null) return;
+            ParameterInfo[] ps = set.GetParameters();
+            var props = (IDictionary)Activator.CreateInstance(ps[0].ParameterType);
+            props[key] = value;
+            object[] args = Array.ConvertAll(ps, p => p.HasDefaultValue ? p.DefaultValue : null);
+            args[0] = props;
+            set.Invoke(local, args);
+        }
+
         internal static bool PhotonInRoom()
         {
             Type pn = Type("Photon.Pun.PhotonNetwork") ?? Type("PhotonNetwork");

@@ -11,7 +11,7 @@ var plugin = Chainloader.LoadPlugin(typeof(REPOForge.Plugin));
 
 SceneManager.LoadScene("Main Menu");
 var started = DateTime.UtcNow;
-while (!Harmony.HasAnyPatches("com.repoforge.core") && DateTime.UtcNow - started < TimeSpan.FromSeconds(15))
+while (!Harmony.HasAnyPatches("com.repoforge.core") && DateTime.UtcNow - started < TimeSpan.FromSeconds(5))
 {
     PlayerLoop.Step();
     Thread.Sleep(20);

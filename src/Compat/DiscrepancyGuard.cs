@@ -65,6 +65,8 @@ namespace REPOForge.Compat
                         {
                             Plugin.Log.LogInfo(string.Format("[OnJoinedRoom] fingerprint {0} ({1} mods) host={2} coop={3}. Compare this line with other players.",
                                 LocalFingerprint, _manifests.Count, GameAccess.IsMaster(), GameAccess.IsMultiplayer()));
+                            // Publishes this machine's payload, which peers read in ReadPlayer.
+                            GameAccess.PhotonSetLocalProperty("rf", LocalFingerprint + "|" + MyPluginInfo.Version);
                             ScanRoom("join");
                         }
                     }
