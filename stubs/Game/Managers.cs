@@ -194,11 +194,12 @@ public class PunManager : MonoBehaviour
         return false;
     }
 
-    /// <summary>Same kind, or a smaller of small / medium / large.</summary>
+    /// <summary>Same kind, or a smaller size on a larger shelf (small, medium, large, then the
+    /// large-class shelves); other kinds take only their own.</summary>
     private static bool Fits(itemVolume item, itemVolume volume)
     {
         if (item == volume) return true;
-        int Size(itemVolume v) => v == itemVolume.small ? 1 : v == itemVolume.medium ? 2 : v == itemVolume.large ? 3 : 0;
+        int Size(itemVolume v) => v <= itemVolume.large ? (int)v + 1 : v <= itemVolume.large_plus ? 4 : 0;
         return Size(item) > 0 && Size(volume) > 0 && Size(item) < Size(volume);
     }
 }
