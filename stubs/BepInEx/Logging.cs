@@ -7,11 +7,11 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _source;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _source = sourceName; }
 
-        public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
+        public void Log(LogLevel level, object data) => Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + _source + "] " + data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);

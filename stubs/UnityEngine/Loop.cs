@@ -87,13 +87,7 @@ namespace UnityEngine.SceneManagement
         internal string Name;
 
         public string name => Name;
-        public int handle => Handle;
         public bool IsValid() => Handle != 0;
-
-        public static bool operator ==(Scene a, Scene b) => a.Handle == b.Handle;
-        public static bool operator !=(Scene a, Scene b) => a.Handle != b.Handle;
-        public override bool Equals(object obj) => obj is Scene s && s.Handle == Handle;
-        public override int GetHashCode() => Handle;
     }
 
     public static class SceneManager
@@ -111,7 +105,7 @@ namespace UnityEngine.SceneManagement
         {
             var old = _active;
             foreach (var go in Object.Alive.OfType<GameObject>().ToArray())
-                if (go && go.scene == old && go.transform.parent == null) Object.Destroy(go);
+                if (go && go.scene.Handle == old.Handle && go.transform.parent == null) Object.Destroy(go);
             _active = new Scene { Handle = _nextHandle++, Name = sceneName };
             sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
         }

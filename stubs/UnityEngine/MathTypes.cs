@@ -15,9 +15,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
@@ -68,8 +66,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
             => Axis(0f, 1f, 0f, y) * Axis(1f, 0f, 0f, x) * Axis(0f, 0f, 1f, z);
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         private static Quaternion Axis(float ax, float ay, float az, float degrees)
         {
             double half = degrees * Math.PI / 360.0;
@@ -90,7 +86,6 @@ namespace UnityEngine
                 double ez = Math.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
                 return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
             }
-            set { this = Euler(value); }
         }
 
         private static float Wrap(double radians)
@@ -119,8 +114,6 @@ namespace UnityEngine
     {
         public static float Round(float f) => (float)Math.Round(f);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static float Abs(float f) => Math.Abs(f);
     }
 
     public struct Bounds
@@ -136,8 +129,5 @@ namespace UnityEngine
 
         public bool Intersects(Bounds b)
             => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-
-        public bool Contains(Vector3 p)
-            => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
 }

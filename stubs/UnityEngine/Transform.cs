@@ -13,11 +13,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => _parent;
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
@@ -33,14 +29,9 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 local) => position + rotation * Vector3.Scale(lossyScale, local);
@@ -52,8 +43,6 @@ namespace UnityEngine
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             var worldPos = position;
@@ -61,7 +50,7 @@ namespace UnityEngine
             _parent?.Children.Remove(this);
             _parent = p;
             p?.Children.Add(this);
-            if (p != null && gameObject.scene != p.gameObject.scene) gameObject.MoveToScene(p.gameObject.scene);
+            if (p != null && gameObject.scene.Handle != p.gameObject.scene.Handle) gameObject.MoveToScene(p.gameObject.scene);
             if (!worldPositionStays) return;
             position = worldPos;
             rotation = worldRot;
