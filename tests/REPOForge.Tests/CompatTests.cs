@@ -55,11 +55,15 @@ namespace REPOForge.Tests
                 Assert.Equal("0123456789ab", mismatch.ClientFingerprint);
                 Assert.Equal(2, reports.Count);
 
+                // Rejoining as a client reports both peers again, with the roles swapped.
                 PhotonNetwork.InRoom = false;
                 PlayerLoop.Run(1f, 0.1f);
                 PhotonNetwork.InRoom = true;
+                PhotonNetwork.IsMasterClient = false;
                 PlayerLoop.Run(1f, 0.1f);
                 Assert.Equal(4, reports.Count);
+                Assert.Equal("0123456789ab", reports[3].HostFingerprint);
+                Assert.Equal(Forge.Compat.Fingerprint, reports[3].ClientFingerprint);
             }
             Forge.Bus.Unsubscribe(onReport);
         }

@@ -105,6 +105,7 @@ namespace REPOForge.Tests
         {
             File.Delete(_libraryJson);
             UnityEngine.Object.Destroy(Plugin);
+            Directory.Delete(Root, true);
         }
 
         private sealed class Undo : IDisposable

@@ -73,6 +73,13 @@ namespace REPOForge.Tests
             wall.AddComponent<BoxCollider>().size = new Vector3(0.4f, 3f, 6f);
             PlayerLoop.Run(5f, 0.1f);
             Near(new Vector3(3.6f, 0f, 0f), Assert.Single(Placed()).transform.position);
+
+            // Two carts by the +right slot against one by the other: the emptier side wins.
+            CartShop("Shop Suburb");
+            Cart("Item Cart Small(Clone)", new Vector3(8.4f, 0f, 0.6f), small: true);
+            Cart("Item Cart Small(Clone)", new Vector3(8.4f, 0f, -0.6f), small: true);
+            PlayerLoop.Run(5f, 0.1f);
+            Near(new Vector3(3.6f, 0f, 0f), Assert.Single(Placed()).transform.position);
         }
 
         [Fact]

@@ -49,12 +49,14 @@ namespace REPOForge.Tests
             Assert.DoesNotContain("MEDVAC", shelves);
             Assert.Contains("Item Lantern Deluxe(Clone)", shelves);
             Assert.Contains("methods still patched: 0", output);
+            Directory.Delete(dir, true);
         }
 
         [Fact]
         public void Disabled_boot_stops_before_stage_2()
         {
-            var (output, _) = RunStart("[General]\nEnabled = false\n");
+            var (output, dir) = RunStart("[General]\nEnabled = false\n");
+            Directory.Delete(dir, true);
 
             Assert.Contains("REPOForge is disabled in config.", output);
             Assert.DoesNotContain("Deferred boot armed", output);
