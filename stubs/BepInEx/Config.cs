@@ -48,17 +48,13 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, ConfigDescription description)
         {
             ConfigFile = file;
-            Section = section;
-            Key = key;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
         public ConfigDescription Description { get; }
         public abstract string GetSerializedValue();
         public abstract void SetSerializedValue(string value);
@@ -68,14 +64,11 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, description)
         {
-            DefaultValue = defaultValue;
             _value = Clamp(defaultValue);
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {
@@ -109,7 +102,7 @@ namespace BepInEx.Configuration
         {
             ConfigFilePath = configPath;
             _saveOnInit = saveOnInit;
-            Reload();
+            ReadSaved();
         }
 
         public string ConfigFilePath { get; }
@@ -121,7 +114,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (_entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             if (_orphans.TryGetValue((section, key), out var saved))
             {
                 entry.SetSerializedValue(saved);
@@ -132,9 +125,9 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        private void Reload()
+        /// <summary>Saved values wait here until their key is bound.</summary>
+        private void ReadSaved()
         {
-            _orphans.Clear();
             if (!File.Exists(ConfigFilePath)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(ConfigFilePath))
@@ -144,10 +137,7 @@ namespace BepInEx.Configuration
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
                 int eq = line.IndexOf('=');
                 if (eq <= 0) continue;
-                var key = (section, line.Substring(0, eq).Trim());
-                var value = line.Substring(eq + 1).Trim();
-                if (_entries.TryGetValue(key, out var entry)) entry.SetSerializedValue(value);
-                else _orphans[key] = value;
+                _orphans[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
 

@@ -259,20 +259,24 @@ namespace UnityEngine
             MarkDestroyed();
         }
 
-        /// <summary>Field copy for Instantiate: every instance field below Component.</summary>
-        internal void CopyFieldsTo(Component target)
+        /// <summary>Every instance field declared below Component: what Instantiate copies.</summary>
+        private IEnumerable<FieldInfo> OwnFields()
         {
             for (var t = GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    f.SetValue(target, f.GetValue(this));
+                    yield return f;
+        }
+
+        internal void CopyFieldsTo(Component target)
+        {
+            foreach (var f in OwnFields()) f.SetValue(target, f.GetValue(this));
         }
 
         /// <summary>References to objects inside the cloned hierarchy point at their copies.</summary>
         internal void RemapReferences(Dictionary<Object, Object> map)
         {
-            for (var t = GetType(); t != null && t != typeof(Component); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (f.GetValue(this) is Object o && map.TryGetValue(o, out var copy)) f.SetValue(this, copy);
+            foreach (var f in OwnFields())
+                if (f.GetValue(this) is Object o && map.TryGetValue(o, out var copy)) f.SetValue(this, copy);
         }
 
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
