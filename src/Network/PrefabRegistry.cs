@@ -138,7 +138,7 @@ namespace REPOForge.Network
             if (string.IsNullOrEmpty(path) || prefab == null) return;
             try
             {
-                if (!_local.ContainsKey(path)) _local[path] = prefab;
+                if (!_local.ContainsKey(path)) { _local[path] = prefab; _owners[path] = "com.repoforge.core"; }
                 var photon2 = GameAccess.Type("Photon.Pun.PhotonNetwork") ?? GameAccess.Type("PhotonNetwork");
                 if (photon2 == null) return;
                 var poolProp = AccessTools.Property(photon2, "PrefabPool");

@@ -74,6 +74,12 @@ namespace REPOForge.Tests
                 Assert.Equal("Item Coop Lamp(Clone)", spawned.name);
                 Assert.True(spawned.activeSelf);
                 Assert.NotEqual(0, spawned.GetComponent<PhotonView>().ViewID);
+
+                // The seeded path counts as registered: a later registration is refused, not thrown.
+                int seeded = Host.Mark();
+                Assert.False(Forge.Network.RegisterPrefab("Items/Item Coop Lamp", new GameObject("Other Model")));
+                Assert.Contains("Prefab 'Items/Item Coop Lamp' already registered. First registrant (com.repoforge.core) wins.", Host.Since(seeded));
+                Assert.Equal("Item Coop Lamp(Clone)", Forge.Network.SpawnItem(Bare("Item Coop Lamp"), Spot, Quaternion.identity).name);
             }
 
             // The room does not answer: neither path nor any drone fallback replicates.
