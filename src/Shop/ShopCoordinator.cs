@@ -928,9 +928,10 @@ namespace REPOForge.Shop
 
                 if (spawned != null)
                 {
-                    // vol stays null after a swap, so this call only activates the clone and does
-                    // not move it.
-                    SitOnVolume(spawned, vol, item, move: true);
+                    // vol stays null after a swap, and an item placed beside its anchor keeps its
+                    // neighbour position, so then this call only activates the clone and does not
+                    // move it.
+                    SitOnVolume(spawned, vol, item, move: !via.StartsWith("neighbor"));
                     SleepBodies(spawned);
                     MarkPlaced(name);
                     RememberSlot(vol);

@@ -315,7 +315,10 @@ namespace REPOForge.Tests
             PunManager.instance.ShopPopulateItemVolumes();
             Assert.Contains("Force-place Item Lantern Deluxe [large] via neighbor of Shelf 1 medium[medium]", Host.Since(mark));
             Assert.Contains("Item Odd Statue(Clone)", Shop.On(shop.Shelves[0]));
-            Assert.Single(Shop.Clones("Item Lantern Deluxe"));
+            // The neighbour stays beside the shelf, outside its footprint.
+            var beside = Assert.Single(Shop.Clones("Item Lantern Deluxe")).transform.position;
+            var footprint = shop.Shelves[0].GetComponent<BoxCollider>().bounds;
+            Assert.True(System.Math.Abs(beside.x - footprint.center.x) > footprint.extents.x || System.Math.Abs(beside.z - footprint.center.z) > footprint.extents.z, beside.ToString());
         }
 
         [Fact]
