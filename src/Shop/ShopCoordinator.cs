@@ -889,6 +889,7 @@ namespace REPOForge.Shop
                 UnityEngine.GameObject spawned = null;
                 string via = "";
                 object vol = null;
+                bool beside = false;
 
                 // Swap empties via the real registered prefab (native OnEnable in MP).
                 // CreateItem fallback only when stacking is unavoidable.
@@ -922,6 +923,7 @@ namespace REPOForge.Shop
                         {
                             spawned = PlaceNeighbor(item, vol);
                             via = "neighbor of " + VolName(vol);
+                            beside = true;
                         }
                     }
                 }
@@ -931,7 +933,7 @@ namespace REPOForge.Shop
                     // vol stays null after a swap, and an item placed beside its anchor keeps its
                     // neighbour position, so then this call only activates the clone and does not
                     // move it.
-                    SitOnVolume(spawned, vol, item, move: !via.StartsWith("neighbor"));
+                    SitOnVolume(spawned, vol, item, move: !beside);
                     SleepBodies(spawned);
                     MarkPlaced(name);
                     RememberSlot(vol);
