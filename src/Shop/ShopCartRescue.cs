@@ -189,8 +189,8 @@ namespace REPOForge.Shop
             DetectBayChange();
 
             // If the cart was destroyed by something else while marked as spawned, a new attempt
-            // is scheduled 1 s later.
-            if (_spawnedThisVisit && _liveCart == null)
+            // is scheduled 1 s later. A visit given up after 12 tries placed no cart and stays off.
+            if (_spawnedThisVisit && _liveCart == null && _retries < 12)
             {
                 _spawnedThisVisit = false;
                 _retryAt = Time.unscaledTime + 1f;

@@ -109,7 +109,8 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
             => Raycast(origin, direction, out hitInfo, maxDistance, ~0, QueryTriggerInteraction.UseGlobal);
 
-        /// <summary>Nearest hit of the ray against the colliders' world boxes (slab test).</summary>
+        /// <summary>Nearest hit of the ray against the colliders' world boxes (slab test). As in Unity,
+        /// a collider that holds the ray's origin is not hit.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
@@ -118,6 +119,7 @@ namespace UnityEngine
             foreach (var c in Live(layerMask, queryTriggerInteraction))
             {
                 var b = c.bounds;
+                if (b.Intersects(new Bounds(origin, Vector3.zero))) continue;
                 float tMin = 0f, tMax = maxDistance;
                 if (!Slab(origin.x, dir.x, b.min.x, b.max.x, ref tMin, ref tMax)
                     || !Slab(origin.y, dir.y, b.min.y, b.max.y, ref tMin, ref tMax)

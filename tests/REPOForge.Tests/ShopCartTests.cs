@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -74,6 +75,14 @@ namespace REPOForge.Tests
             PlayerLoop.Run(5f, 0.1f);
             Near(new Vector3(3.6f, 0f, 0f), Assert.Single(Placed()).transform.position);
 
+            // A pillar between the end Medium and its +right slot, seen by a ray that starts inside that Medium.
+            CartShop("Shop Quarry");
+            var pillar = new GameObject("Pillar");
+            pillar.transform.position = new Vector3(7.3f, 1.5f, 0f);
+            pillar.AddComponent<BoxCollider>().size = new Vector3(0.3f, 3f, 0.3f);
+            PlayerLoop.Run(5f, 0.1f);
+            Near(new Vector3(3.6f, 0f, 0f), Assert.Single(Placed()).transform.position);
+
             // Two carts by the +right slot against one by the other: the emptier side wins.
             CartShop("Shop Suburb");
             Cart("Item Cart Small(Clone)", new Vector3(8.4f, 0f, 0.6f), small: true);
@@ -129,7 +138,10 @@ namespace REPOForge.Tests
             CartShop("Shop Wasteland", row: false, extraction: false);
             mark = Host.Mark();
             PlayerLoop.Run(20f, 0.1f);
-            Assert.Contains("ShopCartRescue: gave up this bay after retries.", Host.Since(mark));
+            // Given up once for the bay: no warning again and no cart, even once a Medium row stands.
+            for (int i = 0; i < 3; i++) Cart("Item Cart Medium(Clone)", new Vector3(i * 3f, 0f, 0f), small: false);
+            PlayerLoop.Run(6f, 0.1f);
+            Assert.Single(Regex.Matches(Host.Since(mark), "gave up this bay after retries"));
             Assert.Empty(Placed());
         }
     }
