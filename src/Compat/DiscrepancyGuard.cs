@@ -94,16 +94,19 @@ namespace REPOForge.Compat
                         Version = meta.Version != null ? meta.Version.ToString() : "0",
                         DisplayName = meta.Name ?? meta.GUID,
                         HostRequired = meta.GUID != "com.repoforge.core"
-                    });
+                    }, keepPrefabPaths: true);
                 }
                 Plugin.Log.LogInfo(string.Format("Auto-discovered {0} plugins. Fingerprint {1}.", _manifests.Count, LocalFingerprint));
             }
             catch (Exception e) { Plugin.Log.LogWarning("Plugin auto-discover skipped: " + e.Message); }
         }
 
-        internal static void Declare(CompatManifest manifest)
+        internal static void Declare(CompatManifest manifest, bool keepPrefabPaths = false)
         {
             if (manifest == null || string.IsNullOrEmpty(manifest.Guid)) return;
+            // The automatic declarations of loaded plugins keep the prefab paths a mod declared
+            // under its GUID before them.
+            if (keepPrefabPaths) manifest.PrefabPaths.AddRange(_manifests.Where(m => m.Guid == manifest.Guid).SelectMany(m => m.PrefabPaths));
             // Redeclaring a GUID replaces its manifest, so each GUID appears at most once.
             _manifests.RemoveAll(m => m.Guid == manifest.Guid);
             _manifests.Add(manifest);

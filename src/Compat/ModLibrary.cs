@@ -273,7 +273,7 @@ namespace REPOForge.Compat
                         Version = e.Version,
                         DisplayName = e.Name,
                         HostRequired = true
-                    });
+                    }, keepPrefabPaths: true);
                 }
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Library chainloader bind skipped: " + ex.Message); }

@@ -89,6 +89,14 @@ namespace REPOForge.Tests
             Assert.Equal(withPath, samePathTwice);
             Assert.Equal(withPath, reordered);
             Assert.Equal(before, Forge.Compat.Fingerprint);
+
+            // ShopPlus declared its path in Awake; stage 2's own declarations kept it, and its later Declare replaces it.
+            Forge.Compat.Declare(new CompatManifest { Guid = "test.a", PrefabPaths = { "Items/Item Early Kettle" } });
+            Assert.Equal(before, Forge.Compat.Fingerprint);
+            Forge.Compat.Declare(new CompatManifest { Guid = "test.a" });
+            Forge.Compat.Declare(new CompatManifest { Guid = "Zichen.ShopPlus" });
+            Assert.NotEqual(before, Forge.Compat.Fingerprint);
+            Forge.Compat.Declare(new CompatManifest { Guid = "Zichen.ShopPlus", PrefabPaths = { "Items/Item Early Kettle" } });
         }
 
         // Job 8

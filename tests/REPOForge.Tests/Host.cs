@@ -15,6 +15,8 @@ namespace REPOForge.Tests
     [BepInPlugin("Zichen.ShopPlus", "ShopPlus", "2.0.0")]
     public class ShopPlusPlugin : BaseUnityPlugin
     {
+        // Declared in Awake, before stage 2 declares every loaded plug-in.
+        private void Awake() => Forge.Compat.Declare(new CompatManifest { Guid = "Zichen.ShopPlus", Version = "2.0.0", PrefabPaths = { "Items/Item Early Kettle" } });
     }
 
     [BepInPlugin("HeroHanex.NoItemSpawnLimit", "NoItemSpawnLimit", "1.0.0")]
@@ -46,11 +48,11 @@ namespace REPOForge.Tests
                 "{\"guid\": \"test.lampshade\", \"name\": \"Lampshade\", \"policy\": [\"shop_skip\"], \"markers\": [\"Lampshade\"]}," +
                 "{\"guid\": \"Author-Pkg\", \"patches\": [\"ShopManager.ShopInitialize\"]}]}");
 
-            Chainloader.LoadPlugin(typeof(ShopPlusPlugin));
             var shopCart = new GameObject("ShopCart");
             shopCart.AddComponent<ShopCartMod.ShopCartPlugin>();
             UnityEngine.Object.DontDestroyOnLoad(shopCart);
             Plugin = Chainloader.LoadPlugin(typeof(REPOForge.Plugin));
+            Chainloader.LoadPlugin(typeof(ShopPlusPlugin));
             var started = DateTime.UtcNow;
             while (!Harmony.HasAnyPatches("com.repoforge.core") && DateTime.UtcNow - started < TimeSpan.FromSeconds(30))
             {
