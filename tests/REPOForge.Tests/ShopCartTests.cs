@@ -67,21 +67,21 @@ namespace REPOForge.Tests
             Assert.NotEqual(0, cart.GetComponent<PhotonView>().ViewID);
             Assert.True(Vector3.Distance(small.transform.position, cart.transform.position) > 2.2f);
 
-            // A wall just past the +right slot sends the cart to the other side of the end Medium.
-            CartShop("Shop Museum");
-            var wall = new GameObject("Wall");
-            wall.transform.position = new Vector3(9.6f, 1.5f, 0f);
-            wall.AddComponent<BoxCollider>().size = new Vector3(0.4f, 3f, 6f);
-            PlayerLoop.Run(5f, 0.1f);
-            Near(new Vector3(3.6f, 0f, 0f), Assert.Single(Placed()).transform.position);
-
-            // A pillar between the end Medium and its +right slot, seen by a ray that starts inside that Medium.
-            CartShop("Shop Quarry");
-            var pillar = new GameObject("Pillar");
-            pillar.transform.position = new Vector3(7.3f, 1.5f, 0f);
-            pillar.AddComponent<BoxCollider>().size = new Vector3(0.3f, 3f, 0.3f);
-            PlayerLoop.Run(5f, 0.1f);
-            Near(new Vector3(3.6f, 0f, 0f), Assert.Single(Placed()).transform.position);
+            // A wall just past the +right slot, or a pillar between the end Medium and that slot (seen by a ray
+            // that starts inside the Medium), sends the cart to the other side of the end Medium.
+            foreach (var (level, at, size) in new[]
+            {
+                ("Shop Museum", new Vector3(9.6f, 1.5f, 0f), new Vector3(0.4f, 3f, 6f)),
+                ("Shop Quarry", new Vector3(7.3f, 1.5f, 0f), new Vector3(0.3f, 3f, 0.3f)),
+            })
+            {
+                CartShop(level);
+                var block = new GameObject("Block");
+                block.transform.position = at;
+                block.AddComponent<BoxCollider>().size = size;
+                PlayerLoop.Run(5f, 0.1f);
+                Near(new Vector3(3.6f, 0f, 0f), Assert.Single(Placed()).transform.position);
+            }
 
             // Two carts by the +right slot against one by the other: the emptier side wins.
             CartShop("Shop Suburb");
