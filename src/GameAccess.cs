@@ -118,9 +118,9 @@ namespace REPOForge
                     // In offline mode Photon can report InRoom, so that case is excluded.
                     if (inRoom == true && offline != true) return true;
                     object count = GetStatic(pn, "CountOfPlayersInRooms") ?? GetStatic(pn, "CountOfPlayers");
-                    // A player count above one is taken as multiplayer even when InRoom could not
-                    // be read.
-                    if (count is int n && n > 1) return true;
+                    // The counts are server-wide, so a player count above one is taken as
+                    // multiplayer only when InRoom could not be read.
+                    if (!inRoom.HasValue && count is int n && n > 1) return true;
                 }
             }
             catch (Exception) { }

@@ -55,7 +55,7 @@ namespace REPOForge.Compat
                 bool inRoom;
                 try { inRoom = GameAccess.PhotonInRoom(); } catch (Exception) { inRoom = false; }
 
-                // Acts on the edge of entering a room only, so each join logs and scans once.
+                // Acts on the edge of entering a room, so each join logs and publishes once.
                 if (inRoom && !wasIn)
                 {
                     try
@@ -72,6 +72,9 @@ namespace REPOForge.Compat
                     }
                     catch (Exception e) { Plugin.Log.LogWarning("Handshake failed: " + e.Message); }
                 }
+                // Later ticks scan the room again, so peers who join or publish after this machine
+                // are compared too; each nick and fingerprint pair still reports once.
+                else if (inRoom && Plugin.Enabled.Value && Plugin.Handshake.Value) ScanRoom("join");
 
                 // Leaving a room forgets seen peers so the same players are compared again on the
                 // next join.

@@ -171,6 +171,9 @@ namespace REPOForge.Compat
                 ByGuid[key] = incoming;
                 // Never true, since key already equals Guid whenever Guid is non-empty.
                 if (!string.IsNullOrEmpty(incoming.Guid) && incoming.Guid != key) ByGuid[incoming.Guid] = incoming;
+                // The Thunderstore id is a second key, so a scanned package or catalog entry merges
+                // into the known row that names it.
+                if (!string.IsNullOrEmpty(incoming.Thunderstore) && !ByGuid.ContainsKey(incoming.Thunderstore)) ByGuid[incoming.Thunderstore] = incoming;
                 // All holds each entry once even when ByGuid has several keys for it; counts and
                 // scans go through All.
                 All.Add(incoming);
@@ -235,9 +238,9 @@ namespace REPOForge.Compat
                             // catch swallows it and that manifest is skipped.
                             if (last > 0 && char.IsDigit(rest[last + 1])) ts = dir.Substring(0, dash + 1 + last);
                         }
-                        // Guid is set to the Thunderstore id, so a scanned package and its catalog
-                        // entry merge under one key, but not with the BepInEx plugin GUID that
-                        // BindChainloader adds later.
+                        // Guid is set to the Thunderstore id, so a scanned package merges with its
+                        // catalog entry and a known row that names it, but not with the BepInEx
+                        // plugin GUID of a mod that has no such row, which BindChainloader adds later.
                         var e = new ModEntry { Name = string.IsNullOrEmpty(name) ? dir : name, Version = ver, Thunderstore = ts, Guid = ts, Installed = true, Kind = "content" };
                         Upsert(e);
                     }

@@ -172,6 +172,9 @@ namespace REPOForge.Network
             // Argument list matches the five-parameter overload; with the parameterless-name
             // fallback this array length may not fit and Invoke throws.
             var result = method.Invoke(null, new object[] { path, position, rotation, (byte)0, null });
+            // In co-op the finalizer's placeholder exists only on this machine, so it counts as a
+            // failed network spawn and the next path or fallback is tried.
+            if (result is GameObject local && GameAccess.IsMultiplayer() && local.name.StartsWith("REPOForge_Placeholder_")) { UnityEngine.Object.Destroy(local); return null; }
             return result as GameObject;
         }
 

@@ -55,15 +55,25 @@ namespace REPOForge.Tests
                 Assert.Equal("0123456789ab", mismatch.ClientFingerprint);
                 Assert.Equal(2, reports.Count);
 
+                // A peer who joins after this machine, and publishes later still, is compared once.
+                var late = new Player("Late");
+                PhotonNetwork.PlayerList = new[] { local, twin, stranger, late };
+                PlayerLoop.Run(1f, 0.1f);
+                late.CustomProperties["rf"] = "0123456789ab|1.5.0";
+                PlayerLoop.Run(2f, 0.1f);
+                Assert.Contains("Co-op mismatch with Late/join", Host.Since(mark));
+                Assert.Equal(3, reports.Count);
+                PhotonNetwork.PlayerList = new[] { local, twin, stranger };
+
                 // Rejoining as a client reports both peers again, with the roles swapped.
                 PhotonNetwork.InRoom = false;
                 PlayerLoop.Run(1f, 0.1f);
                 PhotonNetwork.InRoom = true;
                 PhotonNetwork.IsMasterClient = false;
                 PlayerLoop.Run(1f, 0.1f);
-                Assert.Equal(4, reports.Count);
-                Assert.Equal("0123456789ab", reports[3].HostFingerprint);
-                Assert.Equal(Forge.Compat.Fingerprint, reports[3].ClientFingerprint);
+                Assert.Equal(5, reports.Count);
+                Assert.Equal("0123456789ab", reports[4].HostFingerprint);
+                Assert.Equal(Forge.Compat.Fingerprint, reports[4].ClientFingerprint);
             }
             Forge.Bus.Unsubscribe(onReport);
         }

@@ -80,6 +80,12 @@ namespace REPOForge.Tests
                 Assert.False(Forge.Network.RegisterPrefab("Items/Item Coop Lamp", new GameObject("Other Model")));
                 Assert.Contains("Prefab 'Items/Item Coop Lamp' already registered. First registrant (com.repoforge.core) wins.", Host.Since(seeded));
                 Assert.Equal("Item Coop Lamp(Clone)", Forge.Network.SpawnItem(Bare("Item Coop Lamp"), Spot, Quaternion.identity).name);
+
+                // A path missing from the pool gets no local placeholder: the drone fallback replicates.
+                PhotonNetwork.PrefabPool.ResourceCache["Items/Item Drone Heal"] = new GameObject("Item Drone Heal");
+                Assert.Equal("Item Drone Heal(Clone)", Forge.Network.SpawnItem(Bare("Item Ghost Lamp"), Spot, Quaternion.identity).name);
+                Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<GameObject>(), g => g.name.Contains("Ghost Lamp"));
+                PhotonNetwork.PrefabPool.ResourceCache.Remove("Items/Item Drone Heal");
             }
 
             // The room does not answer: neither path nor any drone fallback replicates.
