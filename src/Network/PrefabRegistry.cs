@@ -15,6 +15,7 @@ namespace REPOForge.Network
         /// </summary>
         private static readonly Dictionary<string, GameObject> _local = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, string> _owners = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private const string PlaceholderPrefix = "REPOForge_Placeholder_";
 
         internal static void Install(Harmony harmony)
         {
@@ -174,7 +175,7 @@ namespace REPOForge.Network
             var result = method.Invoke(null, new object[] { path, position, rotation, (byte)0, null });
             // In co-op the finalizer's placeholder exists only on this machine, so it counts as a
             // failed network spawn and the next path or fallback is tried.
-            if (result is GameObject local && GameAccess.IsMultiplayer() && local.name.StartsWith("REPOForge_Placeholder_")) { UnityEngine.Object.Destroy(local); return null; }
+            if (result is GameObject local && GameAccess.IsMultiplayer() && local.name.StartsWith(PlaceholderPrefix)) { UnityEngine.Object.Destroy(local); return null; }
             return result as GameObject;
         }
 
@@ -201,7 +202,7 @@ namespace REPOForge.Network
             try
             {
                 var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                go.name = "REPOForge_Placeholder_" + (path ?? "unknown");
+                go.name = PlaceholderPrefix + (path ?? "unknown");
                 go.transform.position = position;
                 go.transform.rotation = rotation;
                 // 0.35 scale gives a small cube so the placeholder is visible but not obstructive.
