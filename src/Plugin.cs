@@ -18,7 +18,7 @@ namespace REPOForge
     ///   Stage 1 (Awake / Start): config, log banner, cache cleanup only.
     ///   Stage 2 (deferred): Harmony installs, once past network auth or after a timeout.
     /// </summary>
-    [BepInPlugin("com.repoforge.core", "REPOForge", "1.6.34")]
+    [BepInPlugin(MyPluginInfo.GUID, MyPluginInfo.Name, "1.6.34")]
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>Singleton-ish accessor for the single plugin instance.</summary>
@@ -147,7 +147,7 @@ namespace REPOForge
 
             // Harmony is created even when the plugin is disabled, so OnDestroy's UnpatchSelf
             // always has an instance to work on.
-            Harmony = new Harmony("com.repoforge.core");
+            Harmony = new Harmony(MyPluginInfo.GUID);
 
             if (!Enabled.Value)
             {

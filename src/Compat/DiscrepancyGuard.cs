@@ -96,7 +96,7 @@ namespace REPOForge.Compat
                         Guid = meta.GUID,
                         Version = meta.Version != null ? meta.Version.ToString() : "0",
                         DisplayName = meta.Name ?? meta.GUID,
-                        HostRequired = meta.GUID != "com.repoforge.core"
+                        HostRequired = meta.GUID != MyPluginInfo.GUID
                     }, keepPrefabPaths: true);
                 }
                 Plugin.Log.LogInfo(string.Format("Auto-discovered {0} plugins. Fingerprint {1}.", _manifests.Count, LocalFingerprint));

@@ -42,7 +42,7 @@ namespace REPOForge.Network
                 return false;
             }
             _local[path] = prefab;
-            _owners[path] = "com.repoforge.core";
+            _owners[path] = MyPluginInfo.GUID;
             if (Plugin.VerboseLogging.Value) Plugin.Log.LogInfo("Prefab registered " + path);
             return true;
         }
@@ -139,7 +139,7 @@ namespace REPOForge.Network
             if (string.IsNullOrEmpty(path) || prefab == null) return;
             try
             {
-                if (!_local.ContainsKey(path)) { _local[path] = prefab; _owners[path] = "com.repoforge.core"; }
+                if (!_local.ContainsKey(path)) { _local[path] = prefab; _owners[path] = MyPluginInfo.GUID; }
                 var photon2 = GameAccess.Type("Photon.Pun.PhotonNetwork") ?? GameAccess.Type("PhotonNetwork");
                 if (photon2 == null) return;
                 var poolProp = AccessTools.Property(photon2, "PrefabPool");
