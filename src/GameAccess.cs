@@ -187,8 +187,7 @@ namespace REPOForge
 
         internal static System.Collections.IList ListField(object obj, string name)
         {
-            object v = Read(obj, name);
-            return v as System.Collections.IList;
+            return Read(obj, name) as System.Collections.IList;
         }
 
         /// <summary>Every value held in any dictionary or list field on StatsManager, de-duplicated.
@@ -297,8 +296,8 @@ namespace REPOForge
                 Type res = typeof(Resources);
                 // Resources.FindObjectsOfTypeAll also returns assets and hidden objects, hence the
                 // filtering below.
-                MethodInfo am = AccessTools.Method(res, "FindObjectsOfTypeAll", new[] { typeof(Type) });
-                if (am is MethodInfo fa && fa.Invoke(null, new object[] { t }) is System.Array arr && arr.Length > 0)
+                MethodInfo findAll = AccessTools.Method(res, "FindObjectsOfTypeAll", new[] { typeof(Type) });
+                if (findAll != null && findAll.Invoke(null, new object[] { t }) is System.Array arr && arr.Length > 0)
                 {
                     var liveOnly = new List<object>(arr.Length);
                     for (int i = 0; i < arr.Length; i++)

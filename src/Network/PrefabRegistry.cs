@@ -78,10 +78,10 @@ namespace REPOForge.Network
                     // Seeds both names into Photon's resource cache so InstantiateRoomObject can
                     // resolve a prefab that is not under Resources.
                     EnsurePhotonCache(path, go);
-                    EnsurePhotonCache(prefabName as string, go);
+                    EnsurePhotonCache(prefabName, go);
 
                     var inst = PhotonInstantiate(path, position, rotation) ??
-                               PhotonInstantiate(prefabName as string, position, rotation);
+                               PhotonInstantiate(prefabName, position, rotation);
                     if (inst == null)
                     {
                         string[] fallbacks = { "Items/Item Drone Heal", "Items/Item Drone Feather", "Items/Item Drone Battery", "Items/Item Drone Indestructible", "Item Drone Heal", "Item Drone Feather" };
@@ -111,7 +111,7 @@ namespace REPOForge.Network
                     return singleInst;
                 }
                 var viaSinglePhoton = PhotonInstantiate(path, position, rotation) ??
-                                      PhotonInstantiate(prefabName as string, position, rotation);
+                                      PhotonInstantiate(prefabName, position, rotation);
                 if (viaSinglePhoton != null)
                 {
                     Plugin.Log.LogDebug("[spawn] PrefabRegistry photon-sp " + itemName + " → " + viaSinglePhoton.name);
@@ -140,9 +140,9 @@ namespace REPOForge.Network
             try
             {
                 if (!_local.ContainsKey(path)) { _local[path] = prefab; _owners[path] = MyPluginInfo.GUID; }
-                var photon2 = GameAccess.Type("Photon.Pun.PhotonNetwork") ?? GameAccess.Type("PhotonNetwork");
-                if (photon2 == null) return;
-                var poolProp = AccessTools.Property(photon2, "PrefabPool");
+                var photon = GameAccess.Type("Photon.Pun.PhotonNetwork") ?? GameAccess.Type("PhotonNetwork");
+                if (photon == null) return;
+                var poolProp = AccessTools.Property(photon, "PrefabPool");
                 var pool = poolProp != null ? poolProp.GetValue(null, null) : null;
                 if (pool != null)
                 {

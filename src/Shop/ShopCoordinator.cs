@@ -968,9 +968,7 @@ namespace REPOForge.Shop
                     GameObject go = comp.gameObject;
                     if (go == null || go.name.IndexOf("(Clone)", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     if (!IsShopExcluded(go.name)) continue;
-                    string n = go.name;
-                    Vector3 p = go.transform.position;
-                    SpawnLog($"purge excluded shop clone {n} at {p.ToString("F2")}");
+                    SpawnLog($"purge excluded shop clone {go.name} at {go.transform.position.ToString("F2")}");
                     DestroyShopItem(go);
                 }
             }
@@ -1362,8 +1360,7 @@ namespace REPOForge.Shop
             try
             {
                 var shop = GameAccess.Instance("ShopManager");
-                var helperObj = GameAccess.GetMember(shop, "itemRotateHelper");
-                var helper = helperObj as UnityEngine.Transform;
+                var helper = GameAccess.GetMember(shop, "itemRotateHelper") as UnityEngine.Transform;
                 var offsetObj = GameAccess.GetMember(item, "spawnRotationOffset");
                 if (helper != null)
                 {
