@@ -258,7 +258,7 @@ namespace REPOForge
         private static double DeferredElapsedSec()
         {
             // There are 10,000,000 ticks per second; for example, 25,000,000 ticks gives 2.5 s.
-            return (DateTime.UtcNow.Ticks - _deferredBootStartTicks) / 10000000.0;
+            return (DateTime.UtcNow.Ticks - _deferredBootStartTicks) / (double)TimeSpan.TicksPerSecond;
         }
 
         /// <summary>
