@@ -720,26 +720,26 @@ namespace REPOForge.Shop
             pL.y = mediumY;
             // Each side slot is 2.4 m from the end cart; counting carts within 1.4 m of each slot
             // picks the emptier side, and a tie goes to +right.
-            int clearR = CountCartsNear(pR, 1.4f, null);
-            int clearL = CountCartsNear(pL, 1.4f, null);
-            bool canR = clearR <= clearL;
-            target = canR ? pR : pL;
-            string slotWhy = canR ? "+right" : "-right";
+            int cartsRight = CountCartsNear(pR, 1.4f, null);
+            int cartsLeft = CountCartsNear(pL, 1.4f, null);
+            bool takeRight = cartsRight <= cartsLeft;
+            target = takeRight ? pR : pL;
+            string slotWhy = takeRight ? "+right" : "-right";
 
             // Avoid slots blocked by walls or other static geometry.
             if (SlotBlockedByStatics(et.position, target, 1.55f))
             {
-                var alt = canR ? pL : pR;
+                var alt = takeRight ? pL : pR;
                 if (!SlotBlockedByStatics(et.position, alt, 1.55f))
                 {
                     target = alt;
-                    slotWhy = canR ? "-right(clearance)" : "+right(clearance)";
+                    slotWhy = takeRight ? "-right(clearance)" : "+right(clearance)";
                     Log.LogInfo("ShopCartRescue: default slot blocked — switched side");
                 }
                 else
                 {
                     // 1.6.36: both side slots can brush colliders on a crowded row.
-                    var fallback = et.position - et.forward * 1.25f + (canR ? right : -right) * 2.4f;
+                    var fallback = et.position - et.forward * 1.25f + (takeRight ? right : -right) * 2.4f;
                     fallback.y = mediumY;
                     if (!SlotBlockedByStatics(et.position, fallback, 1.55f))
                     {
@@ -754,7 +754,7 @@ namespace REPOForge.Shop
                 }
             }
             Log.LogInfo($"ShopCartRescue: Medium cluster={cluster.Count}/{mediums.Count} floorMinY={floorMinY:F2} " +
-                        $"end={et.name} endY={mediumY:F2} side={slotWhy} clearR={clearR} clearL={clearL}");
+                        $"end={et.name} endY={mediumY:F2} side={slotWhy} clearR={cartsRight} clearL={cartsLeft}");
             return true;
         }
 
@@ -770,20 +770,20 @@ namespace REPOForge.Shop
             var dir = outward / dist;
             // Rays start 0.55 m above the pivots so they pass over the floor, and they skip layer
             // index 2 and trigger colliders.
-            var onM = new Vector3(mediumPos.x, mediumPos.y + 0.55f, mediumPos.z);
-            if (Physics.Raycast(onM, dir, out var onHit, dist + 0.4f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            var fromMedium = new Vector3(mediumPos.x, mediumPos.y + 0.55f, mediumPos.z);
+            if (Physics.Raycast(fromMedium, dir, out var mediumHit, dist + 0.4f, ~(1 << 2), QueryTriggerInteraction.Ignore))
             {
                 // The first ray runs from the Medium out to just past the slot. Any non-cart hit
                 // short of dist + 0.25 m means geometry sits between the cart and the slot.
-                if (!IsCartCollider(onHit.collider) && onHit.distance < dist + 0.25f) return true;
+                if (!IsCartCollider(mediumHit.collider) && mediumHit.distance < dist + 0.25f) return true;
             }
             // Walls just beyond the slot.
-            var mid = new Vector3(slot.x, slot.y + 0.55f, slot.z);
+            var fromSlot = new Vector3(slot.x, slot.y + 0.55f, slot.z);
             // The second ray runs outward from the slot itself for minOutwardClear metres (1.55
             // here), catching walls just behind the slot. Hitting another cart does not block.
-            if (Physics.Raycast(mid, dir, out var mHit, minOutwardClear, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(fromSlot, dir, out var slotHit, minOutwardClear, ~(1 << 2), QueryTriggerInteraction.Ignore))
             {
-                if (!IsCartCollider(mHit.collider)) return true;
+                if (!IsCartCollider(slotHit.collider)) return true;
             }
             return false;
         }

@@ -1043,8 +1043,8 @@ namespace REPOForge.Shop
                 string vk = VolKind(v);
                 bool large = IsLarge(vk);
                 // Only volumes of the wanted kind or large-class volumes qualify.
-                bool wantLarge = string.Equals(vk, want, StringComparison.OrdinalIgnoreCase) || large;
-                if (!wantLarge) continue; // only wanted-kind or large-class shelves
+                bool qualifies = string.Equals(vk, want, StringComparison.OrdinalIgnoreCase) || large;
+                if (!qualifies) continue; // only wanted-kind or large-class shelves
                 var occ = Occupier(v);
                 if (occ == null) continue;
                 string on = occ.name;
@@ -1073,8 +1073,8 @@ namespace REPOForge.Shop
         // Largest large-class volume (area), else largest of the wanted kind, else largest.
         private static object LargestVolume(List<object> volumes, string want)
         {
-            object best = null, bestAny = null, bestAnyAny = null;
-            float ba = -1, bw = -1, bwaw = -1;
+            object bestWanted = null, bestLarge = null, biggest = null;
+            float bestWantedArea = -1, bestLargeArea = -1, biggestArea = -1;
             foreach (var v in volumes)
             {
                 var com = v as UnityEngine.Component; if (com == null) continue;
@@ -1083,13 +1083,13 @@ namespace REPOForge.Shop
                 // collider counts as 0.2.
                 float area = c != null ? (c.bounds.size.x * c.bounds.size.z) : 0.2f;
                 string vk = VolKind(v);
-                if (area > bwaw) { bwaw = area; bestAnyAny = v; }
-                if (IsLarge(vk) && area > bw) { bw = area; bestAny = v; }
-                if (string.Equals(vk, want, StringComparison.OrdinalIgnoreCase) && area > ba) { ba = area; best = v; }
+                if (area > biggestArea) { biggestArea = area; biggest = v; }
+                if (IsLarge(vk) && area > bestLargeArea) { bestLargeArea = area; bestLarge = v; }
+                if (string.Equals(vk, want, StringComparison.OrdinalIgnoreCase) && area > bestWantedArea) { bestWantedArea = area; bestWanted = v; }
             }
             // A large-class volume wins first, then one of the wanted kind, then the largest of
             // any kind.
-            return bestAny ?? best ?? bestAnyAny;
+            return bestLarge ?? bestWanted ?? biggest;
         }
 
         private static UnityEngine.GameObject Occupier(object vol)
@@ -1560,7 +1560,7 @@ namespace REPOForge.Shop
         private static string ComputeHash(object shop)
         {
             var sb = new StringBuilder();
-            void Eat(IList list)
+            void AppendSortedPaths(IList list)
             {
                 if (list == null) return;
                 var names = new System.Collections.Generic.List<string>();
@@ -1568,10 +1568,10 @@ namespace REPOForge.Shop
                 names.Sort(StringComparer.OrdinalIgnoreCase);
                 foreach (var n in names) sb.Append(n).Append(';');
             }
-            Eat(GameAccess.ListField(shop, "potentialItems"));
-            Eat(GameAccess.ListField(shop, "potentialItemConsumables"));
-            Eat(GameAccess.ListField(shop, "potentialItemUpgrades"));
-            Eat(GameAccess.ListField(shop, "potentialItemHealthPacks"));
+            AppendSortedPaths(GameAccess.ListField(shop, "potentialItems"));
+            AppendSortedPaths(GameAccess.ListField(shop, "potentialItemConsumables"));
+            AppendSortedPaths(GameAccess.ListField(shop, "potentialItemUpgrades"));
+            AppendSortedPaths(GameAccess.ListField(shop, "potentialItemHealthPacks"));
             // Sorted prefab paths from the four pools are joined and hashed. The first 12
             // lowercase hex characters become the shop id, so pool order does not change it.
             using (var sha = SHA256.Create())
