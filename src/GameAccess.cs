@@ -54,8 +54,8 @@ namespace REPOForge
             if (photon.HasValue) { LogRoleOnce(photon.Value); return photon.Value; }
             try
             {
-                Type gm = Type("SemiFunc");
-                MethodInfo m = gm?.GetMethod("IsMasterClientOrSingleplayer", Flags) ?? gm?.GetMethod("IsMasterClient", Flags);
+                Type semiFunc = Type("SemiFunc");
+                MethodInfo m = semiFunc?.GetMethod("IsMasterClientOrSingleplayer", Flags) ?? semiFunc?.GetMethod("IsMasterClient", Flags);
                 if (m != null) { bool v = (bool)m.Invoke(null, null); LogRoleOnce(v); return v; }
             }
             catch (Exception) { }
