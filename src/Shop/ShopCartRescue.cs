@@ -25,6 +25,8 @@ namespace REPOForge.Shop
         private static float _populateAt;
         private static int _lastPopulateVolumes = -1;
         private static string _lastLevelKey = "";
+        // Tries a visit gets before it gives up; a given-up visit is not re-armed by a missing cart.
+        private const int MaxRetries = 12;
 
         private static ManualLogSource Log => Plugin.Log;
 
@@ -190,7 +192,7 @@ namespace REPOForge.Shop
 
             // If the cart was destroyed by something else while marked as spawned, a new attempt
             // is scheduled 1 s later. A visit given up after 12 tries placed no cart and stays off.
-            if (_spawnedThisVisit && _liveCart == null && _retries < 12)
+            if (_spawnedThisVisit && _liveCart == null && _retries < MaxRetries)
             {
                 _spawnedThisVisit = false;
                 _retryAt = Time.unscaledTime + 1f;
@@ -227,7 +229,7 @@ namespace REPOForge.Shop
             _retries++;
             // After 12 counted tries in total, including the ShopManager waits, the visit is
             // marked spawned so no more attempts run until a level or bay change re-arms it.
-            if (_retries >= 12)
+            if (_retries >= MaxRetries)
             {
                 _spawnedThisVisit = true; // stop storm; still no Instantiate from here
                 _retryAt = 0f;
